@@ -98,8 +98,8 @@ namespace CmdLineUpdate
             float Progress = 0;
 
             // The loop ends only when reported progress reaches 100 or a status other than
-            // DOWNLOADING and the default value appears; there is no timeout, so a device that
-            // never finishes keeps the tool waiting.
+            // IN_PROGRESS and the default value appears; a silent device ends the download
+            // through the library's timeout.
             while(Progress < 100)
             {
                 DOWNLOAD_STATUS myStatus = sspLib.GetDownloadStatus();
@@ -109,7 +109,7 @@ namespace CmdLineUpdate
                 {
                     switch (myStatus)
                     {
-                        case DOWNLOAD_STATUS.DOWNLOADING:
+                        case DOWNLOAD_STATUS.IN_PROGRESS:
                             Progress = sspLib.GetDownloadProgress();
                             break;
 

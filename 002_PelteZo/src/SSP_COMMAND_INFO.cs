@@ -1,0 +1,6 @@
+namespace PelteZo
+{
+    public class SSP_COMMAND_INFO
+    {
+    }
+}
