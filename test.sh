@@ -12,7 +12,7 @@ check() {
     sh -c "$2" > /dev/null 2>&1
     if [ $? = $1 ]; then pass=$((pass + 1)); else fail=$((fail + 1)); echo "FAIL: $2"; fi
 }
-check 0 "$app $t/in $port 0 && cmp $t/in $t/out"
+check 0 "timeout 60 $app $t/in $port 0 && cmp $t/in $t/out"
 check 1 "$app $t/in $port"
 check 1 "$app $t/in $port x"
 check 1 "$app $t/in $port 5"

@@ -98,13 +98,11 @@ namespace CmdLineUpdate
             float Progress = 0;
 
             // The loop ends only when reported progress reaches 100 or a status other than
-            // IN_PROGRESS and the default value appears; a silent device ends the download
-            // through the library's timeout.
+            // IN_PROGRESS appears; a silent device ends the download through the library's timeout.
             while(Progress < 100)
             {
                 DOWNLOAD_STATUS myStatus = sspLib.GetDownloadStatus();
-                // The default status value is skipped, so polling continues until the download
-                // reports a real state.
+                // The default status value is TRANSFER_SUCCESS, which ends the download.
                 if (myStatus != default(DOWNLOAD_STATUS))
                 {
                     switch (myStatus)
@@ -119,6 +117,8 @@ namespace CmdLineUpdate
                             return false;
                     }
                 }
+                else
+                    return true;
 
                 // Polls roughly five times a second.
                 Thread.Sleep(200);

@@ -89,9 +89,8 @@ namespace PelteZo
             }
             if (!Command(cmd, inf, false, (byte)SSP_COMMAND_SET.SSP_CMD_SYNC))
                 return DOWNLOAD_STATUS.FINAL_SYNC_FAIL;
-            // Success is progress 100 while IN_PROGRESS: Main.cs skips TRANSFER_SUCCESS, the unassigned value.
             progress = 100;
-            return DOWNLOAD_STATUS.IN_PROGRESS;
+            return DOWNLOAD_STATUS.TRANSFER_SUCCESS;
         }
 
         /*
