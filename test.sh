@@ -1,6 +1,6 @@
 #!/bin/sh
-dotnet build -v q 001_CmdLineUpdate || exit 1
-app=001_CmdLineUpdate/bin/Debug/net10.0/CmdLineUpdate
+dotnet build -v q CmdLineUpdate || exit 1
+app=CmdLineUpdate/bin/Debug/net10.0/CmdLineUpdate
 t=$(mktemp -d)
 python3 stubs/ssp_device.py 0 $t/out > $t/port &
 until [ -s $t/port ]; do sleep 0.1; done
