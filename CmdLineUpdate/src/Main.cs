@@ -77,9 +77,7 @@ namespace CmdLineUpdate
                     }
                     else
                         sspLib.CloseComPort();
-                        // Indentation misleads here: only the CloseComPort call is under the else,
-                        // but the return false applies to every non-OK response.
-                        return false;
+                    return false;
                 }
 
                 sspLib.CloseComPort();
