@@ -100,8 +100,7 @@ namespace CmdLineUpdate
             while(Progress < 100)
             {
                 DOWNLOAD_STATUS myStatus = sspLib.GetDownloadStatus();
-                // The default status value is TRANSFER_SUCCESS, which ends the download.
-                if (myStatus != default(DOWNLOAD_STATUS))
+                if (myStatus != DOWNLOAD_STATUS.TRANSFER_SUCCESS)
                 {
                     switch (myStatus)
                     {
